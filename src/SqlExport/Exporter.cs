@@ -181,9 +181,10 @@ namespace SqlExport
             System.Data.DataTable vData = new System.Data.DataTable();
             int vCount = 0;
 
+            // Under Mono, MONO_IOMAP maps the backslashes of file paths but not of new folders.
             if (!System.IO.Directory.Exists(parPath))
             {
-                System.IO.Directory.CreateDirectory(parPath);
+                System.IO.Directory.CreateDirectory(parPath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
             }
 
             try
@@ -328,7 +329,7 @@ ORDER BY TB.[NAME], IX.IS_PRIMARY_KEY DESC, IX.[NAME], IC.KEY_ORDINAL
                     vTab.Fill(vData);
                     if (!System.IO.Directory.Exists(parPath))
                     {
-                        System.IO.Directory.CreateDirectory(parPath);
+                        System.IO.Directory.CreateDirectory(parPath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
                     }
 
                     foreach (System.Data.DataRow vRow in vData.Rows)
