@@ -3,8 +3,8 @@ namespace SqlExportCmd
     class Program
     {
         /// <summary>
-        /// Starts with tables, procedures, views and triggers on; defaults and constraints stay off
-        /// unless a /x value includes D or C.
+        /// Starts with everything on, TDCVSR as the usage text says: tables with their defaults and
+        /// constraint names, procedures, views and triggers; a /x value turns off the letters it leaves out.
         /// </summary>
         static void Main(string[] Args)
         {
@@ -14,6 +14,8 @@ namespace SqlExportCmd
             vExp.ExportStored = true;
             vExp.ExportViews = true;
             vExp.ExportTriggers = true;
+            vExp.ExportDefaults = true;
+            vExp.ExportConstraints = true;
             vExp.CreateSubdirs = false;
 
             System.Console.WriteLine("garlevan's SqlExporter");
