@@ -196,10 +196,9 @@ namespace SqlExport
                     {
 
                         System.Data.SqlClient.SqlCommand vComm = new System.Data.SqlClient.SqlCommand("EXEC SP_HELPTEXT @OBJNAME", parCon);
-                        // Only the bare name is passed, not schema-qualified, so it resolves in
-                        // the caller's default schema; same-named objects in different schemas all
-                        // look up the same definition.
-                        vComm.Parameters.AddWithValue("@OBJNAME", vRow["NAME"].ToString());
+                        // Schema-qualified as the file name is, so each object resolves in its own
+                        // schema; triggers, with an empty schema, keep their bare name.
+                        vComm.Parameters.AddWithValue("@OBJNAME", (vRow["Schema"].ToString() == "" ? "" : vRow["Schema"].ToString() + ".") + vRow["NAME"].ToString());
                         System.Data.SqlClient.SqlDataReader vDtr = vComm.ExecuteReader();
                         try
                         {
