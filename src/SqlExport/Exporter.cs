@@ -98,19 +98,21 @@ namespace SqlExport
 
             System.Data.SqlClient.SqlConnection vCon = new System.Data.SqlClient.SqlConnection();
             string vTgt = this.ExportPath;
-            // Values are joined into the string as given, so a name or password containing a
-            // semicolon changes how the connection string is parsed.
-            string vConStr = string.Format("SERVER={0};DATABASE={1}", this.ServerName, this.DatabaseName);
+            // The builder quotes each value, so a name or password may hold a semicolon.
+            System.Data.SqlClient.SqlConnectionStringBuilder vConStr = new System.Data.SqlClient.SqlConnectionStringBuilder();
+            vConStr.DataSource = this.ServerName;
+            vConStr.InitialCatalog = this.DatabaseName;
             if (this.TrustedConnection)
             {
-                vConStr += ";INTEGRATED SECURITY=SSPI";
+                vConStr.IntegratedSecurity = true;
             }
             else
             {
-                vConStr += string.Format(";User Id={0};Password={1}", this.UserID, this.Password);
+                vConStr.UserID = this.UserID;
+                vConStr.Password = this.Password;
             }
 
-            vCon.ConnectionString = vConStr;
+            vCon.ConnectionString = vConStr.ConnectionString;
             try
             {
                 vCon.Open();
