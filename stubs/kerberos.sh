@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
 # Stand-in for Windows sign-in: a throw-away Kerberos realm on this machine, from Debian's krb5-kdc,
 # krb5-admin-server and krb5-user. It sets the realm up in a folder of its own, with a principal for
-# the current user and MSSQLSvc/localhost:<port> for each port of the SQL Server stand-in that the
-# README and the tests use, starts krb5kdc on loopback, kinit's the user, runs the command given to it
-# in that environment, and stops the KDC when the command ends.
+# the current user and the service principals of the SQL Server stand-in at the ports that the README
+# and the tests use (SqlClient asks for MSSQLSvc/localhost when /s names no port), starts krb5kdc on
+# loopback, kinit's the user, runs the command given to it in that environment, and stops the KDC
+# when the command ends.
 # Usage: stubs/kerberos.sh <command> [arguments...]
 set -eu
-ports="1433 14330"   # the stand-in's port in the README, and in the tests
+services="MSSQLSvc/localhost MSSQLSvc/localhost:1433 MSSQLSvc/localhost:14330"   # the README's, the tests'
 kdc_port=17088
 realm=SQLEXPORT.TEST
 dir=$(mktemp -d)
@@ -37,11 +38,11 @@ cat > "$KRB5_KDC_PROFILE" <<EOF
 EOF
 kdb5_util create -s -r "$realm" -P "$(head -c 24 /dev/urandom | base64)" > /dev/null
 user=$(id -un)
-kadmin.local -q "addprinc -randkey $user" > /dev/null
-for port in $ports; do
-    kadmin.local -q "addprinc -randkey MSSQLSvc/localhost:$port" > /dev/null
+kadmin.local -q "addprinc -randkey $user" > /dev/null 2>&1
+for service in $services; do
+    kadmin.local -q "addprinc -randkey $service" > /dev/null 2>&1
 done
-kadmin.local -q "ktadd -k $dir/user.keytab $user" > /dev/null
+kadmin.local -q "ktadd -k $dir/user.keytab $user" > /dev/null 2>&1
 krb5kdc -n &
 kdc=$!
 trap 'kill $kdc; rm -rf "$dir"' EXIT
