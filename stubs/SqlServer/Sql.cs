@@ -247,42 +247,27 @@ class Sql
         return left;
     }
 
-    Func<Env, object> Additive()
+    /// <summary>A left-associative operator; NULL when either side is.</summary>
+    Func<Env, object> Operator(string op, Func<Func<Env, object>> operand, Func<object, object, object> apply)
     {
-        var left = Divide();
-        while (Accept("+"))
+        var left = operand();
+        while (Accept(op))
         {
-            var a = left;
-            var b = Divide();
+            var (a, b) = (left, operand());
             left = e =>
             {
                 object x = a(e), y = b(e);
-                if (x == null || y == null)
-                    return null;
-                return x is string sx && y is string sy ? sx + sy : Num(x) + Num(y);
+                return x == null || y == null ? null : apply(x, y);
             };
         }
         return left;
     }
 
-    Func<Env, object> Divide()
-    {
-        var left = Primary();
-        while (Accept("/"))
-        {
-            var a = left;
-            var b = Primary();
-            left = e =>
-            {
-                object x = a(e), y = b(e);
-                if (x == null || y == null)
-                    return null;
-                long d = Num(y);
-                return d == 0 ? throw new SqlError(8134, "Divide by zero error encountered.") : Num(x) / d;
-            };
-        }
-        return left;
-    }
+    Func<Env, object> Additive() =>
+        Operator("+", Divide, (x, y) => x is string sx && y is string sy ? sx + sy : Num(x) + Num(y));
+
+    Func<Env, object> Divide() =>
+        Operator("/", Primary, (x, y) => Num(y) == 0 ? throw new SqlError(8134, "Divide by zero error encountered.") : Num(x) / Num(y));
 
     Func<Env, object> Primary()
     {
