@@ -37,7 +37,7 @@ class Program
                     else if (type == 0x10)
                         Login(reply, message, db);
                     else if (type == 0x01)
-                        Execute(reply, db, Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)), new Dictionary<string, object>());
+                        Execute(reply, db, Encoding.Unicode.GetString(message.AsSpan(HeadersLength(message))), new Dictionary<string, object>());
                     else
                         Rpc(reply, message, db);
                     Send(stream, ((MemoryStream)reply.BaseStream).ToArray());

@@ -148,13 +148,13 @@ class Sql
         {
             Expect("BY");
             IOrderedEnumerable<Env> sorted = null;
+            var comparer = Comparer<object>.Create((a, b) => a == null ? (b == null ? 0 : -1) : b == null ? 1 : Compare(a, b).Value);
             do
             {
                 var key = Expr();
                 bool desc = Accept("DESC");
                 if (!desc)
                     Accept("ASC");
-                var comparer = Comparer<object>.Create((a, b) => a == null ? (b == null ? 0 : -1) : b == null ? 1 : Compare(a, b).Value);
                 sorted = sorted == null
                     ? (desc ? envs.OrderByDescending(key, comparer) : envs.OrderBy(key, comparer))
                     : (desc ? sorted.ThenByDescending(key, comparer) : sorted.ThenBy(key, comparer));
