@@ -197,10 +197,21 @@ namespace SqlExport
                     foreach (System.Data.DataRow vRow in vData.Rows)
                     {
 
+                        string vSchema = vRow["Schema"].ToString();
+                        if (vSchema == "")
+                        {
+                            // Triggers come with an empty schema for their file names, but a bare
+                            // name resolves only in the login's default schema: look up the
+                            // trigger's own schema.
+                            System.Data.SqlClient.SqlCommand vTrg = new System.Data.SqlClient.SqlCommand("SELECT SCHEMA_NAME(o.schema_id) FROM sys.triggers t INNER JOIN sys.objects o ON o.object_id = t.object_id WHERE t.name = @NAME", parCon);
+                            vTrg.Parameters.AddWithValue("@NAME", vRow["NAME"].ToString());
+                            vSchema = System.Convert.ToString(vTrg.ExecuteScalar());
+                            vTrg.Dispose();
+                        }
+
                         System.Data.SqlClient.SqlCommand vComm = new System.Data.SqlClient.SqlCommand("EXEC SP_HELPTEXT @OBJNAME", parCon);
-                        // Schema-qualified as the file name is, so each object resolves in its own
-                        // schema; triggers, with an empty schema, keep their bare name.
-                        vComm.Parameters.AddWithValue("@OBJNAME", (vRow["Schema"].ToString() == "" ? "" : vRow["Schema"].ToString() + ".") + vRow["NAME"].ToString());
+                        // Schema-qualified, so each object resolves in its own schema.
+                        vComm.Parameters.AddWithValue("@OBJNAME", (vSchema == "" ? "" : vSchema + ".") + vRow["NAME"].ToString());
                         System.Data.SqlClient.SqlDataReader vDtr = vComm.ExecuteReader();
                         try
                         {

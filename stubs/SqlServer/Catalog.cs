@@ -10,7 +10,7 @@ class Catalog
     public Dictionary<string, List<Row>> Views = new Dictionary<string, List<Row>>(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, long> schemaIds = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase) { ["dbo"] = 1, ["sys"] = 4 };
     readonly Dictionary<string, long> typeIds = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-    readonly List<(string Schema, string Name, string Kind, string Text)> texts = new List<(string, string, string, string)>();
+    readonly List<(string Schema, string Name, string Text)> texts = new List<(string, string, string)>();
     long nextId = 100;
 
     public Catalog(string path)
@@ -30,7 +30,7 @@ class Catalog
                 var row = AddObject(view, schema, name);
                 if (kind == "TR")
                     row.Remove("schema_id"); // sys.triggers has no schema_id
-                texts.Add((schema, name, kind, o.GetProperty("text").GetString()));
+                texts.Add((schema, name, o.GetProperty("text").GetString()));
             }
         foreach (var s in schemaIds)
             Views["sys.schemas"].Add(new Row(StringComparer.OrdinalIgnoreCase) { ["schema_id"] = s.Value, ["name"] = s.Key });
@@ -124,14 +124,13 @@ class Catalog
     }
 
     /// <summary>sp_helptext: the object's CREATE text as one row per line, each keeping its line ending.
-    /// A bare name is looked up in dbo, then among the triggers.</summary>
+    /// A bare name is looked up in dbo, every login's default schema here, as SQL Server does.</summary>
     public List<object[]> HelpText(string objectName)
     {
         int dot = objectName.IndexOf('.');
         string schema = dot < 0 ? "dbo" : objectName.Substring(0, dot), name = objectName.Substring(dot + 1);
-        var found = texts.Where(o => o.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
-        var text = found.FirstOrDefault(o => o.Schema.Equals(schema, StringComparison.OrdinalIgnoreCase)).Text
-                   ?? (dot < 0 ? found.FirstOrDefault(o => o.Kind == "TR").Text : null);
+        var text = texts.FirstOrDefault(o => o.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
+                                             && o.Schema.Equals(schema, StringComparison.OrdinalIgnoreCase)).Text;
         if (text == null)
             throw new SqlError(15009, $"The object '{objectName}' does not exist in database '{Name}' or is invalid for this operation.");
         var rows = new List<object[]>();
