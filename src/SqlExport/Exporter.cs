@@ -409,11 +409,11 @@ ORDER BY TB.[NAME], IX.IS_PRIMARY_KEY DESC, IX.[NAME], IC.KEY_ORDINAL
                                     pWriteFile(vSQL, "\r\n    )");
                                 }
                                 // The first non-PK index closes the CREATE TABLE and starts a
-                                // CREATE INDEX; type_desc supplies CLUSTERED or NONCLUSTERED.
+                                // CREATE [UNIQUE] INDEX; type_desc supplies CLUSTERED or NONCLUSTERED.
                                 if (vCi != vCol.GetString(1))
                                 {
                                     pWriteFile(vSQL, "\r\n)\r\n");
-                                    pWriteFile(vSQL, "\r\nCREATE " + vCol.GetString(2) + " INDEX [" + vCol.GetString(1) + "] ON [" + vRow["Schema"].ToString() + "].[" + vRow["Name"].ToString() + "]\r\n(");
+                                    pWriteFile(vSQL, "\r\nCREATE " + (vCol.GetString(7) == "" ? "" : vCol.GetString(7) + " ") + vCol.GetString(2) + " INDEX [" + vCol.GetString(1) + "] ON [" + vRow["Schema"].ToString() + "].[" + vRow["Name"].ToString() + "]\r\n(");
                                 }
                             }
                             pWriteFile(vSQL, "\r\n    [" + vCol.GetString(3) + "] " + vCol.GetString(5));

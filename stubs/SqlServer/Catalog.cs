@@ -108,7 +108,7 @@ class Catalog
             {
                 ["object_id"] = table["object_id"], ["index_id"] = indexId, ["name"] = ix.GetProperty("name").GetString(),
                 ["type_desc"] = clustered ? "CLUSTERED" : "NONCLUSTERED", ["is_primary_key"] = ix.GetProperty("primary_key").GetBoolean(),
-                ["is_unique_constraint"] = false, ["ignore_dup_key"] = false, ["is_padded"] = false
+                ["is_unique_constraint"] = ix.TryGetProperty("unique_constraint", out var unique) && unique.GetBoolean(), ["ignore_dup_key"] = false, ["is_padded"] = false
             });
             long ordinal = 0;
             foreach (var key in ix.GetProperty("columns").EnumerateArray())

@@ -73,7 +73,7 @@ public class Jobs : IClassFixture<StandIn>
         Assert.False(Directory.Exists(folder));
     }
 
-    [Fact] // job 3, and with no /x the defaults with their constraint names
+    [Fact] // job 3, and with no /x the defaults with their constraint names; a unique constraint stays unique
     public void ExportsATable()
     {
         var (output, folder) = Run(Server, "/d:Shop", "/u:sa", "/p:x", "/out:out");
@@ -86,6 +86,8 @@ public class Jobs : IClassFixture<StandIn>
             "    CONSTRAINT [PK_OrderLine] PRIMARY KEY CLUSTERED\r\n    (\r\n    [OrderId] ASC,\r\n    [LineNo] ASC\r\n    )\r\n)\r\n" +
             "\r\nCREATE NONCLUSTERED INDEX [IX_OrderLine_Product] ON [sales].[OrderLine]\r\n(\r\n    [ProductCode] ASC,\r\n    [Quantity] DESC\r\n)\r\n",
             File.ReadAllText(Path.Combine(folder, "sales.OrderLine.sql")));
+        Assert.EndsWith("\r\nCREATE UNIQUE NONCLUSTERED INDEX [UQ_Customer_Code] ON [dbo].[Customer]\r\n(\r\n    [Code] ASC\r\n)\r\n",
+            File.ReadAllText(Path.Combine(folder, "dbo.Customer.sql")));
     }
 
     [Theory] // job 4
