@@ -183,14 +183,14 @@ namespace SqlExport
             System.Data.DataTable vData = new System.Data.DataTable();
             int vCount = 0;
 
-            // Under Mono, MONO_IOMAP maps the backslashes of file paths but not of new folders.
-            if (!System.IO.Directory.Exists(parPath))
-            {
-                System.IO.Directory.CreateDirectory(parPath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
-            }
-
             try
             {
+                // Under Mono, MONO_IOMAP maps the backslashes of file paths but not of new folders.
+                if (!System.IO.Directory.Exists(parPath))
+                {
+                    System.IO.Directory.CreateDirectory(parPath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
+                }
+
                 vCount = vProc.Fill(vData);
                 if (vCount > 0)
                 {

@@ -115,6 +115,14 @@ public class Jobs : IClassFixture<StandIn>
         Assert.Equal(DemoText(kind, name), File.ReadAllText(Path.Combine(folder, file)));
     }
 
+    [Fact] // jobs 5 to 7: a folder that can't be made is reported, and the run goes on to its end
+    public void ReportsAFolderThatCannotBeMade()
+    {
+        var (output, _) = Run(Server, "/d:Shop", "/u:sa", "/p:x", "/x:S", "/out:/dev/null/out");
+        Assert.Contains("! ", output);
+        Assert.EndsWith("  Export complete.\n", output);
+    }
+
     [Fact] // job 8
     public void ExportsOnlyTheKindsNamed()
     {
