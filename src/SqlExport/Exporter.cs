@@ -213,12 +213,13 @@ namespace SqlExport
                         // Schema-qualified, so each object resolves in its own schema.
                         vComm.Parameters.AddWithValue("@OBJNAME", (vSchema == "" ? "" : vSchema + ".") + vRow["NAME"].ToString());
                         System.Data.SqlClient.SqlDataReader vDtr = vComm.ExecuteReader();
+                        System.IO.FileStream vSQL = null;
                         try
                         {
                             // File.Create overwrites an existing file. An object whose lookup or
                             // write throws is reported and skipped while the loop moves on to the
                             // next one.
-                            System.IO.FileStream vSQL = System.IO.File.Create(parPath + (vRow["Schema"].ToString() == "" ? "" : vRow["Schema"].ToString() + ".") + vRow["Name"].ToString() + ".sql");
+                            vSQL = System.IO.File.Create(parPath + (vRow["Schema"].ToString() == "" ? "" : vRow["Schema"].ToString() + ".") + vRow["Name"].ToString() + ".sql");
 
                             pMessage(false, "    " + vRow["NAME"].ToString());
 
@@ -245,6 +246,8 @@ namespace SqlExport
                             // connection allows only one open reader at a time.
                             vDtr.Close();
                             vComm.Dispose();
+                            if (vSQL != null)
+                                vSQL.Close();
                         }
                     }
                 }
@@ -334,6 +337,10 @@ ORDER BY TB.[NAME], IX.IS_PRIMARY_KEY DESC, IX.[NAME], IC.KEY_ORDINAL
 
             System.Data.SqlClient.SqlDataAdapter vTab = new System.Data.SqlClient.SqlDataAdapter("SELECT SCHEMA_NAME(schema_id) AS [Schema], [Name] FROM sys.tables ORDER BY schema_id, name", parCon);
             System.Data.DataTable vData = new System.Data.DataTable();
+            // Declared out here so that the finally below closes the file and the reader of a table
+            // whose export throws.
+            System.IO.FileStream vSQL = null;
+            System.Data.SqlClient.SqlDataReader vCol = null;
 
             try
             {
@@ -354,11 +361,11 @@ ORDER BY TB.[NAME], IX.IS_PRIMARY_KEY DESC, IX.[NAME], IC.KEY_ORDINAL
 
                         pMessage(false, "    " + vRow["NAME"].ToString());
 
-                        System.IO.FileStream vSQL = System.IO.File.Create(parPath + vRow["Schema"].ToString()+"."+vRow["Name"].ToString() + ".sql");
+                        vSQL = System.IO.File.Create(parPath + vRow["Schema"].ToString()+"."+vRow["Name"].ToString() + ".sql");
 
                         pWriteFile(vSQL, string.Format("CREATE TABLE [{0}].[{1}] (\r\n", vRow["Schema"], vRow["Name"]));
 
-                        System.Data.SqlClient.SqlDataReader vCol = vComm.ExecuteReader();
+                        vCol = vComm.ExecuteReader();
                         bool vFirst = true;
                         while (vCol.Read())
                         {
@@ -443,6 +450,10 @@ ORDER BY TB.[NAME], IX.IS_PRIMARY_KEY DESC, IX.[NAME], IC.KEY_ORDINAL
             }
             finally
             {
+                if (vCol != null)
+                    vCol.Close();
+                if (vSQL != null)
+                    vSQL.Close();
                 vTab.Dispose();
             }
         }
