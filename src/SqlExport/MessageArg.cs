@@ -8,10 +8,10 @@ namespace SqlExport
     {
         public string Message;
         public bool isError;
-        public MessageArg(string parMessage, bool parSwiError)
+        public MessageArg(string parMessage, bool parIsError)
         {
             this.Message = parMessage;
-            this.isError = parSwiError;
+            this.isError = parIsError;
         }
     }
 }

@@ -96,7 +96,7 @@ namespace SqlExportCmd
             // for incomplete arguments.
             if (vExp.Check())
             {
-                vExp.Message += new System.EventHandler<SqlExport.MessageArg>(tExp_Message);
+                vExp.Message += vExp_Message;
                 vExp.Export();
             }
             else
@@ -140,7 +140,7 @@ namespace SqlExportCmd
             }
         }
 
-        static void tExp_Message(object sender, SqlExport.MessageArg e)
+        static void vExp_Message(object sender, SqlExport.MessageArg e)
         {
             if (e.isError)
                 System.Console.WriteLine("! " + e.Message);
