@@ -181,7 +181,6 @@ namespace SqlExport
 
             System.Data.SqlClient.SqlDataAdapter vProc = new System.Data.SqlClient.SqlDataAdapter(parSql, parCon);
             System.Data.DataTable vData = new System.Data.DataTable();
-            int vCount = 0;
 
             try
             {
@@ -191,8 +190,7 @@ namespace SqlExport
                     System.IO.Directory.CreateDirectory(parPath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
                 }
 
-                vCount = vProc.Fill(vData);
-                if (vCount > 0)
+                if (vProc.Fill(vData) > 0)
                 {
                     foreach (System.Data.DataRow vRow in vData.Rows)
                     {
