@@ -21,7 +21,7 @@ public sealed class StandIn : IDisposable
     public void Dispose() => server.Kill();
 }
 
-public class Jobs : IClassFixture<StandIn>
+public class SqlExpCmdTests : IClassFixture<StandIn>
 {
     const string Server = "/s:127.0.0.1,14330";
 
@@ -47,7 +47,7 @@ public class Jobs : IClassFixture<StandIn>
         JsonDocument.Parse(File.ReadAllText($"{StandIn.Root}/stubs/SqlServer/demo.json")).RootElement.GetProperty(kind)
             .EnumerateArray().Single(o => o.GetProperty("name").GetString() == name).GetProperty("text").GetString();
 
-    [Theory] // job 1, by the rules of Exporter.Check
+    [Theory] // by the rules of Exporter.Check
     [InlineData("/d:Shop", "/u:sa", "/out:out")]
     [InlineData(Server, "/u:sa", "/out:out")]
     [InlineData(Server, "/d:Shop", "/u:sa")]
@@ -63,7 +63,7 @@ public class Jobs : IClassFixture<StandIn>
         Assert.False(Directory.Exists(folder));
     }
 
-    [Theory] // job 2: no server listens at the address; the server doesn't hold the database
+    [Theory] // no server listens at the address; the server doesn't hold the database
     [InlineData("/s:127.0.0.1,1", "/d:Shop")]
     [InlineData(Server, "/d:Nowhere")]
     public void ConnectionFailure(string server, string database)
@@ -73,7 +73,7 @@ public class Jobs : IClassFixture<StandIn>
         Assert.False(Directory.Exists(folder));
     }
 
-    [Fact] // job 3, and with no /x the defaults with their constraint names; a unique constraint stays unique
+    [Fact] // with no /x, the defaults with their constraint names; a unique constraint stays unique
     public void ExportsATable()
     {
         var (output, folder) = Run(Server, "/d:Shop", "/u:sa", "/p:x", "/out:out");
@@ -90,7 +90,7 @@ public class Jobs : IClassFixture<StandIn>
             File.ReadAllText(Path.Combine(folder, "dbo.Customer.sql")));
     }
 
-    [Theory] // job 4
+    [Theory]
     [InlineData("/x:T", null)]
     [InlineData("/x:TD", "    [Active] [bit] NOT NULL DEFAULT ((1))")]
     [InlineData("/x:TDC", "    [Active] [bit] NOT NULL CONSTRAINT [DF_Customer_Active] DEFAULT ((1))")]
@@ -104,7 +104,7 @@ public class Jobs : IClassFixture<StandIn>
             Assert.Contains(column + ",\r\n", table);
     }
 
-    [Theory] // jobs 5, 6 and 7; the procedure outside dbo comes first, and the one after it is written too
+    [Theory] // the procedure outside dbo comes first, and the one after it is written too
     [InlineData("procedures", "ListOrders", "sales.ListOrders.sql")]
     [InlineData("procedures", "GetCustomer", "dbo.GetCustomer.sql")]
     [InlineData("views", "ActiveCustomers", "dbo.ActiveCustomers.sql")]
@@ -115,7 +115,7 @@ public class Jobs : IClassFixture<StandIn>
         Assert.Equal(DemoText(kind, name), File.ReadAllText(Path.Combine(folder, file)));
     }
 
-    [Fact] // jobs 5 to 7: a folder that can't be made is reported, and the run goes on to its end
+    [Fact] // a folder that can't be made is reported, and the run goes on to its end
     public void ReportsAFolderThatCannotBeMade()
     {
         var (output, _) = Run(Server, "/d:Shop", "/u:sa", "/p:x", "/x:S", "/out:/dev/null/out");
@@ -123,14 +123,14 @@ public class Jobs : IClassFixture<StandIn>
         Assert.EndsWith("  Export complete.\n", output);
     }
 
-    [Fact] // job 8
+    [Fact]
     public void ExportsOnlyTheKindsNamed()
     {
         var (_, folder) = Run(Server, "/d:Shop", "/u:sa", "/p:x", "/x:rV", "/out:out");
         Assert.Equal(new[] { "dbo.ActiveCustomers.sql", "trOrderLineQuantity.sql" }, Files(folder));
     }
 
-    [Fact] // job 9
+    [Fact]
     public void OneFolderPerKind()
     {
         var (_, folder) = Run(Server, "/d:Shop", "/u:sa", "/p:x", "/md", "/out:out");
@@ -138,7 +138,7 @@ public class Jobs : IClassFixture<StandIn>
             "tables/sales.OrderLine.sql", "triggers/trOrderLineQuantity.sql", "views/dbo.ActiveCustomers.sql" }, Files(folder));
     }
 
-    [Theory] // job 10, Windows authentication with the ticket of stubs/kerberos.sh; job 11, a password holding ';'
+    [Theory] // Windows authentication with the ticket of stubs/kerberos.sh; a password holding ';'
     [InlineData("/t")]
     [InlineData("/u:sa", "/p:pa;ss=word")]
     public void LogsIn(params string[] login)
